@@ -50,7 +50,6 @@ namespace veldania.med.vbecs.Tests
     {
         protected DatabaseTest()
         {
-            Database.Execute("DROP TRIGGER IF EXISTS StaleOrderedTest");
             foreach (var table in new[] { "VbecsDivision", "VbecsUser", "Patient", "PatientLocation", "PatientTransfusionRequirement",
                                           "PatientSpecimen", "BloodUnit", "OrderableTest", "OrderedTest", "OrderedComponent", "OrderedUnit",
                                           "IssuedUnit", "BloodTestTypeMapping", "PendingBloodUnitTest", "PendingSpecimenTest", "VbecsLock", "MessageLog" })

@@ -225,6 +225,18 @@ namespace veldania.med.vbecs.Tests
         }
 
         [Fact]
+        public void LockedOrderedTest_IsRejected()
+        {
+            var orderedTestGuid = SeedOrder("S0011", 3);
+            Database.Execute("INSERT INTO VbecsLock VALUES (@p0, @p1)", orderedTestGuid, Division);
+
+            var errors = PendingResultsController.ProcessTestResults(Message("S0011", "S0011", "TAS", "AntiA|4", "ABS|0"), BloodTestPanelName.TAS);
+
+            Assert.Equal(new[] { "Specimen S0011 is locked by another user. Its pending test results were not saved." }, errors);
+            Assert.Empty(SpecimenRows());
+        }
+
+        [Fact]
         public void StaleOrderRowVersion_RollsBackTheWholeSave()
         {
             var orderedTestGuid = SeedOrder("S0010", 3);
@@ -232,8 +244,15 @@ namespace veldania.med.vbecs.Tests
             // as the first pending row is written.
             Database.Execute("CREATE TRIGGER StaleOrderedTest BEFORE INSERT ON PendingSpecimenTest FOR EACH ROW UPDATE OrderedTest SET RowVersion = RANDOM_BYTES(8)");
 
-            Assert.Throws<DataAccessLayerException>(() => PendingResultsController.ProcessTestResults(
-                Message("S0010", "S0010", "TAS", "AntiA|4", "ABS|0"), BloodTestPanelName.TAS));
+            try
+            {
+                Assert.Throws<DataAccessLayerException>(() => PendingResultsController.ProcessTestResults(
+                    Message("S0010", "S0010", "TAS", "AntiA|4", "ABS|0"), BloodTestPanelName.TAS));
+            }
+            finally
+            {
+                Database.Execute("DROP TRIGGER StaleOrderedTest");
+            }
 
             Assert.Empty(SpecimenRows());
             Assert.Equal("P", TaskStatus(orderedTestGuid));
