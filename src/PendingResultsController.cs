@@ -1217,7 +1217,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
                 // each order is updated once.
                 if (!isCrossMatch)
                 {
-                    if (pendingTests[0].TaskStatusCode != Utility.GetTaskStatusCodeFromEnum(TaskStatus.Resulted).ToString())
+                    if (pendingTest.TaskStatusCode != Utility.GetTaskStatusCodeFromEnum(TaskStatus.Resulted).ToString())
                     {
                         AddUpdateOrderedTestTaskStatus(ref orderTaskStatusSprocTable, pendingTest, ref returnErrList);
                     }

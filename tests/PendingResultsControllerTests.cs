@@ -150,6 +150,23 @@ namespace veldania.med.vbecs.Tests
         }
 
         [Fact]
+        public void Specimen_ResultsEachOrderThatGetsPendingResults()
+        {
+            Database.Execute("INSERT INTO OrderableTest VALUES (20, 'Antigen K'), (21, 'Antigen E')");
+            Database.Execute("INSERT INTO BloodTestTypeMapping VALUES ('AntigenTyping', 'AntiK', 20, 501, NULL), ('AntigenTyping', 'AntiE', 21, 502, NULL)");
+            var resultedOrder = SeedOrder("S0006", 20);
+            var pendingOrder = SeedOrder("S0006", 21);
+            Database.Execute("UPDATE OrderedTest SET TaskStatusCode = 'R' WHERE OrderedTestGuid = @p0", resultedOrder);
+
+            var errors = PendingResultsController.ProcessTestResults(
+                Message("S0006", "S0006", "AntigenTyping", "AntiK|0", "AntiE|3"), BloodTestPanelName.AntigenTyping);
+
+            Assert.Empty(errors);
+            Assert.Equal(new[] { "501 0", "502 3" }, SpecimenRows());
+            Assert.Equal("R", TaskStatus(pendingOrder));
+        }
+
+        [Fact]
         public void Specimen_RulesRejectTheMessageAndSaveNothing()
         {
             SeedOrder("S0005", 3);
