@@ -25,7 +25,7 @@ namespace veldania.med.vbecs.Tests
         private Guid SeedIssuedUnit(string unitId, string unitStatusCode)
         {
             var unitGuid = Guid.NewGuid();
-            Database.Execute("INSERT INTO BloodUnit VALUES (@p0, @p1, '500', @p2, 'RBC', 'Red Blood Cells', 'E0336', '2027-01-10 23:59:00', 'A Pos')",
+            Database.Execute("INSERT INTO BloodUnit VALUES (@p0, @p1, '500', @p2, 'RBC', 'Red Blood Cells', 'E0336', '2027-01-10 23:59:00', 'AB Pos')",
                              unitGuid, unitId, unitStatusCode);
             Database.Execute("INSERT INTO OrderedUnit VALUES (@p0, @p1, NULL, @p2, 'Compatible')", Guid.NewGuid(), unitGuid, _orderedComponentGuid);
             Database.Execute("INSERT INTO IssuedUnit VALUES (@p0, @p1, '3 WEST')", unitGuid, _orderedComponentGuid);
@@ -54,7 +54,7 @@ namespace veldania.med.vbecs.Tests
             Assert.Equal("3 WEST^301-A^^42^^^^^^500&Main Blood Bank", segments[2].Split('|')[3]);
             Assert.Equal("^Irradiated~CMV Negative", segments[4].Split('|')[3]);
             var bpx = segments[5].Split('|');
-            Assert.Equal(new[] { "TX", "W000000000001", "E0336", "ABORH^A Pos", "20270110235900-0500" }, new[] { bpx[2], bpx[5], bpx[6], bpx[11], bpx[13] });
+            Assert.Equal(new[] { "TX", "W000000000001", "E0336", "ABORH^AB Pos", "20270110235900-0500" }, new[] { bpx[2], bpx[5], bpx[6], bpx[11], bpx[13] });
             Assert.Equal(new[] { "OBX||CE|CMR||Compatible", "OBX||CE|ASR||Negative", "OBX||CE|ABO||A", "OBX||CE|Rh||POS" }, segments.Skip(6));
         }
 

@@ -79,7 +79,7 @@ CREATE TABLE BloodUnit (
     ComponentClassName VARCHAR(50) NULL,
     UnitProductCode VARCHAR(10) NULL,
     UnitExpirationDate DATETIME NULL,
-    UnitAboRh VARCHAR(5) NULL
+    UnitAboRh VARCHAR(6) NULL
 );
 
 CREATE TABLE OrderableTest (
