@@ -1001,7 +1001,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
 
                 // For a crossmatch, the order values come from the first crossmatch row. Every
                 // test in the message then points at the same order.
-                orderTestId = (bloodUnitTable.Rows[0]["OrderableTestId"] == DBNull.Value) ? 9 : (int)bloodUnitTable.Rows[0]["OrderableTestId"];
+                orderTestId = (bloodUnitTable.Rows[0]["OrderableTestId"] == DBNull.Value) ? 0 : (int)bloodUnitTable.Rows[0]["OrderableTestId"];
                 orderedTestGuid = (bloodUnitTable.Rows[0]["OrderedTestGuid"] == DBNull.Value) ? Guid.Empty : (Guid)bloodUnitTable.Rows[0]["OrderedTestGuid"];
                 // The ordered unit is taken only when exactly one crossmatch row matched, because
                 // with several rows it would be ambiguous.

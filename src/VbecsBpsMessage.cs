@@ -596,7 +596,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
             string dtmMessageTime = datetimeNow.ToString("yyyyMMddHHmmsszzz").Replace(":", "");
             // This value is only a suffix. BuildMshSegment prefixes it with "VBECS" to form
             // MSH-10.
-            string messageControlId = datetimeNow.ToString("yMMddHHssffff");
+            string messageControlId = datetimeNow.ToString("yMMddHHmmssffff");
 
             StringBuilder hl7StringBuilder = new StringBuilder();
             hl7StringBuilder.Append(BuildMshSegment(bceInterface, messageControlId, dtmMessageTime));

@@ -50,6 +50,8 @@ namespace veldania.med.vbecs.Tests
             var msh = segments[0].Split('|');
             Assert.Equal(new[] { "BPS~O29", msh[9], "BCE_COTS", "0", "1" },
                          new[] { row["MessageType"], row["MessageControlId"], row["InterfaceName"], row["MessageStatusCode"], row["LastUpdateFunctionId"] }.Select(v => v.ToString()));
+            // The control ID carries the message time down to the second (MSH-7 without its century), then the fraction.
+            Assert.StartsWith("VBECS" + msh[6].Substring(2, 12), msh[9]);
             Assert.Equal("DOE^JANE^Q", segments[1].Split('|')[5]);
             Assert.Equal("3 WEST^301-A^^42^^^^^^500&Main Blood Bank", segments[2].Split('|')[3]);
             Assert.Equal("^Irradiated~CMV Negative", segments[4].Split('|')[3]);
