@@ -135,7 +135,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
         }
 
         #region Database Methods
-        public static DataTable GetPendingBloodUnitTest(string unitId, string divsionCode, PendingTestStatus pendingTestStatusId, int bloodTestTypeId)
+        public static DataTable GetPendingBloodUnitTest(string unitId, string divisionCode, PendingTestStatus pendingTestStatusId, int bloodTestTypeId)
         {
             DataSet dataSet;
             SqlParameter[] parms = new SqlParameter[4]{new SqlParameter("@BloodUnitId", SqlDbType.VarChar),
@@ -143,7 +143,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
                                                         new SqlParameter("@PendingTestStatusId", SqlDbType.Int),
                                                         new SqlParameter("@BloodTestTypeId", SqlDbType.Int)};
             parms[0].Value = unitId;
-            parms[1].Value = divsionCode;
+            parms[1].Value = divisionCode;
             parms[2].Value = (int)pendingTestStatusId;
             parms[3].Value = bloodTestTypeId;
             try
@@ -153,12 +153,12 @@ namespace veldania.med.vbecs.DAL.HL7AL
             catch (Exception exc)
             {
                 throw new DataAccessLayerException(
-                    $"Internal error: can't get pending blood unit test data from VBECS DB for UnitId: {unitId}, DivsionCode: {divsionCode}, PendingTestStatusId {pendingTestStatusId.ToString()} and BloodTestTypId: {bloodTestTypeId}", exc);
+                    $"Internal error: can't get pending blood unit test data from VBECS DB for UnitId: {unitId}, DivsionCode: {divisionCode}, PendingTestStatusId {pendingTestStatusId.ToString()} and BloodTestTypId: {bloodTestTypeId}", exc);
             }
             return dataSet.Tables[0];
         }
 
-        public static DataTable GetPendingSpecimenTest(string specimenUid, string divsionCode, PendingTestStatus pendingTestStatusId, int bloodTestTypeId)
+        public static DataTable GetPendingSpecimenTest(string specimenUid, string divisionCode, PendingTestStatus pendingTestStatusId, int bloodTestTypeId)
         {
             DataSet dataSet;
             SqlParameter[] parms = new SqlParameter[4]{new SqlParameter("@SpecimenUid", SqlDbType.VarChar),
@@ -166,7 +166,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
                                                         new SqlParameter("@PendingTestStatusId", SqlDbType.Int),
                                                         new SqlParameter("@BloodTestTypeId", SqlDbType.Int)};
             parms[0].Value = specimenUid;
-            parms[1].Value = divsionCode;
+            parms[1].Value = divisionCode;
             parms[2].Value = (int)pendingTestStatusId;
             parms[3].Value = bloodTestTypeId;
             try
@@ -176,18 +176,18 @@ namespace veldania.med.vbecs.DAL.HL7AL
             catch (Exception exc)
             {
                 throw new DataAccessLayerException(
-                    $"Internal error: Internal error: can't get pending specimen test data from VBECS DB for SpecimenUid: {specimenUid}, DivsionCode: {divsionCode}, PendingTestStatusId {pendingTestStatusId} and BloodTestTypId: {bloodTestTypeId}", exc);
+                    $"Internal error: Internal error: can't get pending specimen test data from VBECS DB for SpecimenUid: {specimenUid}, DivsionCode: {divisionCode}, PendingTestStatusId {pendingTestStatusId} and BloodTestTypId: {bloodTestTypeId}", exc);
             }
             return dataSet.Tables[0];
         }
 
-        public static DataTable GetBloodUnit(string unitId, string divsionCode)
+        public static DataTable GetBloodUnit(string unitId, string divisionCode)
         {
             DataSet dataSet;
             SqlParameter[] parms = new SqlParameter[2] { new SqlParameter("@unitId", SqlDbType.VarChar),
                                                           new SqlParameter("@divisioncode", SqlDbType.VarChar) };
             parms[0].Value = unitId;
-            parms[1].Value = divsionCode;
+            parms[1].Value = divisionCode;
 
             try
             {
@@ -196,7 +196,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
             catch (Exception exc)
             {
                 throw new DataAccessLayerException(
-                    $"Internal error: can't get blood unit data from VBECS DB for UnitId: {unitId}, DivsionCode: {divsionCode}.", exc);
+                    $"Internal error: can't get blood unit data from VBECS DB for UnitId: {unitId}, DivsionCode: {divisionCode}.", exc);
             }
             return dataSet.Tables[0];
         }
