@@ -812,8 +812,8 @@ namespace veldania.med.vbecs.DAL.HL7AL
             }
 
             // check to see if this is a cross match
-            var dsUnitTestData = new ArrayList();
-            var dsSpecimenTestData = new ArrayList();
+            var sprocArray = new ArrayList();
+            var dtArray = new ArrayList();
 
             if (bloodTestPanelName == BloodTestPanelName.CrossMatch)
             {
@@ -861,7 +861,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
             {
                 string comment;
                 var pendingBloodUnitTestList = GetPendingBloodUnitTests(message, ref bloodUnitData, out comment, bloodTestPanelName, ref errorList);
-                errorList.AddRange(ProcessPendingTestResults((List<PendingTest>)pendingBloodUnitTestList, comment, ref dsUnitTestData, ref dsSpecimenTestData, bloodTestPanelName));
+                errorList.AddRange(ProcessPendingTestResults((List<PendingTest>)pendingBloodUnitTestList, comment, ref sprocArray, ref dtArray, bloodTestPanelName));
 
                 // Inserts happen only when every check passed. The unit and specimen tables built
                 // by ProcessPendingTestResults are written in one transaction, so either all rows
@@ -870,7 +870,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
                 {
                     try
                     {
-                        new StoredProcedure().TransactionalGetValue(dsUnitTestData, dsSpecimenTestData);
+                        new StoredProcedure().TransactionalGetValue(sprocArray, dtArray);
                     }
                     catch (Exception exc)
                     {
@@ -885,13 +885,13 @@ namespace veldania.med.vbecs.DAL.HL7AL
             {
                 string comment;
                 var pendingBloodUnitList = GetPendingBloodUnitTests(message, ref bloodUnitData, out comment, bloodTestPanelName, ref errorList);
-                errorList.AddRange(ProcessPendingTestResults((List<PendingTest>)pendingBloodUnitList, comment, ref dsUnitTestData, ref dsSpecimenTestData, bloodTestPanelName));
+                errorList.AddRange(ProcessPendingTestResults((List<PendingTest>)pendingBloodUnitList, comment, ref sprocArray, ref dtArray, bloodTestPanelName));
 
                 if (errorList.Count == 0)
                 {
                     try
                     {
-                        new StoredProcedure().TransactionalGetValue(dsUnitTestData, dsSpecimenTestData);
+                        new StoredProcedure().TransactionalGetValue(sprocArray, dtArray);
                     }
                     catch (Exception exc)
                     {
@@ -935,13 +935,13 @@ namespace veldania.med.vbecs.DAL.HL7AL
                 {
                     return errorList;
                 }
-                errorList.AddRange(ProcessPendingTestResults((List<PendingTest>)patientSpecimenList, comment, ref dsUnitTestData, ref dsSpecimenTestData, bloodTestPanelName));
+                errorList.AddRange(ProcessPendingTestResults((List<PendingTest>)patientSpecimenList, comment, ref sprocArray, ref dtArray, bloodTestPanelName));
 
                 if (errorList.Count == 0)
                 {
                     try
                     {
-                        new StoredProcedure().TransactionalGetValue(dsUnitTestData, dsSpecimenTestData);
+                        new StoredProcedure().TransactionalGetValue(sprocArray, dtArray);
                     }
                     catch (Exception exc)
                     {
@@ -1133,9 +1133,9 @@ namespace veldania.med.vbecs.DAL.HL7AL
             // The kind of the first pending test decides the whole run. A blood unit test sends
             // every row to the unit insert table, and a specimen test sends every row to the
             // specimen insert table. An empty list gives false here and takes the specimen path.
-            var isCrossMatch = pendingTests.FirstOrDefault() is PendingBloodUnitTest;
+            var isBloodUnitTest = pendingTests.FirstOrDefault() is PendingBloodUnitTest;
 
-            // BLOODUNITTEST or XM = isCrossMatch is true
+            // BLOODUNITTEST or XM = isBloodUnitTest is true
             var insertPendingPatientSpecimenTable = GetInsertPendingPatientSpecimenTestSprocTable();
             var insertPendingBloodUnitTestSprocTable = GetInsertPendingBloodUnitTestSprocTable();
             var orderTaskStatusSprocTable = GetOrderTaskStatusSprocTable();
@@ -1215,7 +1215,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
                 // For specimens, the ordered test status is updated once per test. Entries with a
                 // duplicate ordered test GUID are ignored by AddUpdateOrderedTestTaskStatus, so
                 // each order is updated once.
-                if (!isCrossMatch)
+                if (!isBloodUnitTest)
                 {
                     if (pendingTest.TaskStatusCode != Utility.GetTaskStatusCodeFromEnum(TaskStatus.Resulted).ToString())
                     {
@@ -1231,7 +1231,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
                     // its own type.
                     if (mappedTypeId != 0 && needsProcessing)
                     {
-                        if (isCrossMatch)
+                        if (isBloodUnitTest)
                         {
                             pendingTest.ResultSetGuid = Guid.NewGuid();
                             if (!AntigenProcessing(mappedTypeId, pendingTest, comment, ref insertPendingBloodUnitTestSprocTable, ref orderTaskStatusSprocTable, ref returnErrList))
@@ -1251,7 +1251,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
                     {
                         string updatedResultText;
 
-                        if (isCrossMatch)
+                        if (isBloodUnitTest)
                         {
                             if (!AboRhIterpProcessing(testTypeId, comment, pendingTest, out updatedResultText, ref insertPendingBloodUnitTestSprocTable, ref orderTaskStatusSprocTable, ref returnErrList))
                             {
@@ -1295,8 +1295,8 @@ namespace veldania.med.vbecs.DAL.HL7AL
                         }
                     }
 
-                    // isCrossMatch is BLOODUNITTEST or XM
-                    if (isCrossMatch)
+                    // isBloodUnitTest is BLOODUNITTEST or XM
+                    if (isBloodUnitTest)
                     {
                         AddPendingUnitRow(ref insertPendingBloodUnitTestSprocTable, (PendingBloodUnitTest)pendingTest);
                     }
@@ -1309,7 +1309,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
 
             // The duplicate and lock checks run after all rows are built. Each inserted test type
             // is checked against the existing pending rows for this unit.
-            if (isCrossMatch)
+            if (isBloodUnitTest)
             {
                 var pendingTest = pendingTests.Any() ? pendingTests.First() as PendingBloodUnitTest : new PendingBloodUnitTest();
                 if (pendingTest == null)
@@ -1397,8 +1397,8 @@ namespace veldania.med.vbecs.DAL.HL7AL
             // committing data changes
             if (returnErrList.Count == 0)
             {
-                // isCrossMatch is BLOODUNITTEST or XM
-                if (isCrossMatch)
+                // isBloodUnitTest is BLOODUNITTEST or XM
+                if (isBloodUnitTest)
                 {
                     // Pending Blood Test
                     sprocArray.Add("dbo.spHL7InsertPendingBloodUnitTest");
