@@ -383,42 +383,41 @@ namespace veldania.med.vbecs.DAL.HL7AL
         }
 
         /// <summary>
-        /// Empty GUIDs become database nulls. The pending status is always written as 1 for
+        /// Empty GUIDs become database nulls. The pending status is always written as Pending for
         /// specimen rows, whatever the test carries.
         /// </summary>
         public static bool AddPendingSpecimenRow(ref DataTable pendingResultTable, PendingSpecimenTest pendingTest)
         {
             var dr = pendingResultTable.NewRow();
-            var specimenTest = pendingTest;
 
-            if (specimenTest.OrderedTestGuid == Guid.Empty)
+            if (pendingTest.OrderedTestGuid == Guid.Empty)
             {
                 dr["OrderedTestGuid"] = DBNull.Value;
             }
             else
             {
-                dr["OrderedTestGuid"] = specimenTest.OrderedTestGuid;
+                dr["OrderedTestGuid"] = pendingTest.OrderedTestGuid;
             }
 
-            if (specimenTest.PatientSpecimenGuid == Guid.Empty)
+            if (pendingTest.PatientSpecimenGuid == Guid.Empty)
             {
                 dr["PatientSpecimenGuid"] = DBNull.Value;
             }
             else
             {
-                dr["PatientSpecimenGuid"] = specimenTest.PatientSpecimenGuid;
+                dr["PatientSpecimenGuid"] = pendingTest.PatientSpecimenGuid;
             }
 
-            dr["BloodTestTypeId"] = specimenTest.BloodTestTypeId;
-            dr["TestDate"] = specimenTest.TestDate;
-            dr["TestTechId"] = specimenTest.TestTechId;
-            dr["TestResultId"] = specimenTest.TestResultId;
-            dr["AutoInstrumentName"] = specimenTest.AutoInstrumentName;
-            dr["AutoInstrumentComments"] = specimenTest.AutoInstrumentComments;
-            dr["DivisionCode"] = specimenTest.DivisionCode;
-            dr["PendingTestStatusId"] = 1;
-            dr["SpecimenResultSetGuid"] = specimenTest.ResultSetGuid;
-            dr["LastUpdateUser"] = specimenTest.LastUpdateUser;
+            dr["BloodTestTypeId"] = pendingTest.BloodTestTypeId;
+            dr["TestDate"] = pendingTest.TestDate;
+            dr["TestTechId"] = pendingTest.TestTechId;
+            dr["TestResultId"] = pendingTest.TestResultId;
+            dr["AutoInstrumentName"] = pendingTest.AutoInstrumentName;
+            dr["AutoInstrumentComments"] = pendingTest.AutoInstrumentComments;
+            dr["DivisionCode"] = pendingTest.DivisionCode;
+            dr["PendingTestStatusId"] = (int)PendingTestStatus.Pending;
+            dr["SpecimenResultSetGuid"] = pendingTest.ResultSetGuid;
+            dr["LastUpdateUser"] = pendingTest.LastUpdateUser;
             dr["LastUpdateFunctionId"] = UpdateFunction.HL7Task;
             var recordCount = pendingResultTable.Rows.Count;
             pendingResultTable.Rows.Add(dr);
@@ -433,73 +432,72 @@ namespace veldania.med.vbecs.DAL.HL7AL
         {
             var dr = pendingResultTable.NewRow();
 
-            var bloodTest = pendingTest;
-            if (bloodTest.BloodUnitTestGuid == Guid.Empty)
+            if (pendingTest.BloodUnitTestGuid == Guid.Empty)
             {
                 dr["BloodUnitTestGuid"] = DBNull.Value;
             }
             else
             {
-                dr["BloodUnitTestGuid"] = bloodTest.BloodUnitTestGuid;
+                dr["BloodUnitTestGuid"] = pendingTest.BloodUnitTestGuid;
             }
 
-            if (bloodTest.BloodUnitGuid == Guid.Empty)
+            if (pendingTest.BloodUnitGuid == Guid.Empty)
             {
                 dr["BloodUnitGuid"] = DBNull.Value;
             }
             else
             {
-                dr["BloodUnitGuid"] = bloodTest.BloodUnitGuid;
+                dr["BloodUnitGuid"] = pendingTest.BloodUnitGuid;
             }
 
-            if (bloodTest.OrderedUnitGuid == Guid.Empty)
+            if (pendingTest.OrderedUnitGuid == Guid.Empty)
             {
                 dr["OrderedUnitGuid"] = DBNull.Value;
             }
             else
             {
-                dr["OrderedUnitGuid"] = bloodTest.OrderedUnitGuid;
+                dr["OrderedUnitGuid"] = pendingTest.OrderedUnitGuid;
             }
 
-            dr["BloodTestTypeId"] = bloodTest.BloodTestTypeId;
-            dr["BloodUnitId"] = bloodTest.BloodUnitId;
-            dr["TestDate"] = bloodTest.TestDate;
-            dr["TestTechId"] = bloodTest.TestTechId;
-            dr["TestResultId"] = bloodTest.TestResultId;
-            dr["AutoInstrumentComments"] = bloodTest.AutoInstrumentComments;
+            dr["BloodTestTypeId"] = pendingTest.BloodTestTypeId;
+            dr["BloodUnitId"] = pendingTest.BloodUnitId;
+            dr["TestDate"] = pendingTest.TestDate;
+            dr["TestTechId"] = pendingTest.TestTechId;
+            dr["TestResultId"] = pendingTest.TestResultId;
+            dr["AutoInstrumentComments"] = pendingTest.AutoInstrumentComments;
 
-            if (bloodTest.OrderedTestGuid == Guid.Empty)
+            if (pendingTest.OrderedTestGuid == Guid.Empty)
             {
                 dr["OrderedTestGuid"] = DBNull.Value;
             }
             else
             {
-                dr["OrderedTestGuid"] = bloodTest.OrderedTestGuid;
+                dr["OrderedTestGuid"] = pendingTest.OrderedTestGuid;
             }
 
-            if (bloodTest.OrderedComponentGuid == Guid.Empty)
+            if (pendingTest.OrderedComponentGuid == Guid.Empty)
             {
                 dr["OrderedComponentGuid"] = DBNull.Value;
             }
             else
             {
-                dr["OrderedComponentGuid"] = bloodTest.OrderedComponentGuid;
+                dr["OrderedComponentGuid"] = pendingTest.OrderedComponentGuid;
             }
 
-            dr["AutoInstrumentName"] = bloodTest.AutoInstrumentName;
-            dr["DivisionCode"] = bloodTest.DivisionCode;
-            dr["PendingTestStatusId"] = bloodTest.PendingTestStatusId;
+            dr["AutoInstrumentName"] = pendingTest.AutoInstrumentName;
+            dr["DivisionCode"] = pendingTest.DivisionCode;
+            dr["PendingTestStatusId"] = pendingTest.PendingTestStatusId;
 
-            if (bloodTest.ResultSetGuid == Guid.Empty)
+            if (pendingTest.ResultSetGuid == Guid.Empty)
             {
                 dr["UnitResultSetGuid"] = DBNull.Value;
             }
             else
             {
-                dr["UnitResultSetGuid"] = bloodTest.ResultSetGuid;
+                dr["UnitResultSetGuid"] = pendingTest.ResultSetGuid;
             }
 
-            dr["LastUpdateUser"] = bloodTest.LastUpdateUser;
+            dr["LastUpdateUser"] = pendingTest.LastUpdateUser;
             dr["LastUpdateFunctionId"] = UpdateFunction.HL7Task;
             var recordCount = pendingResultTable.Rows.Count;
             pendingResultTable.Rows.Add(dr);
@@ -515,7 +513,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
             // PendingBlood Unit or PendingSpecimen
             PendingTest newPendTest;
 
-            if (pendingTest is PendingResultsController.PendingBloodUnitTest)
+            if (pendingTest is PendingBloodUnitTest)
             {
                 newPendTest = new PendingBloodUnitTest((PendingBloodUnitTest)pendingTest);
             }
@@ -553,7 +551,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
                 AddPendingSpecimenRow(ref pendingDataTable, (PendingSpecimenTest)newPendTest);
                 if (pendingTest.TaskStatusCode != Utility.GetTaskStatusCodeFromEnum(TaskStatus.Resulted).ToString())
                 {
-                    AddUpdateOrderedTestTaskStatus(ref updateOrderTable, (PendingSpecimenTest)newPendTest, ref errorList);
+                    AddUpdateOrderedTestTaskStatus(ref updateOrderTable, newPendTest, ref errorList);
                 }
             }
             return true;
@@ -613,7 +611,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
                 AddPendingSpecimenRow(ref pendingDataTable, (PendingSpecimenTest)newPendTest);
                 if (pendingTest.TaskStatusCode != Utility.GetTaskStatusCodeFromEnum(TaskStatus.Resulted).ToString())
                 {
-                    AddUpdateOrderedTestTaskStatus(ref updateOrderTable, (PendingSpecimenTest)newPendTest, ref errorList);
+                    AddUpdateOrderedTestTaskStatus(ref updateOrderTable, newPendTest, ref errorList);
                 }
             }
             return true;
@@ -1439,9 +1437,8 @@ namespace veldania.med.vbecs.DAL.HL7AL
                 HL7MailMessage hl7Message = new HL7MailMessage();
 
                 string from = "Auto_Instrument.HL7.Parser@DNS        ";
-                string to = string.Format("{0}", emailAddress);
 
-                hl7Message.SendMessage(to, from, "Pending Results Controller Error", messageBody, "DNS        ");
+                hl7Message.SendMessage(emailAddress, from, "Pending Results Controller Error", messageBody, "DNS        ");
             }
             catch
             {
