@@ -349,7 +349,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
         }
         #endregion
 
-        #region Intrepriators
+        #region Interpreters
         /// <summary>
         /// Adds one Resulted status row per ordered test GUID. It returns false when the GUID is
         /// already queued or is empty. The row version carries through for the update.
