@@ -307,7 +307,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
                     int rows = results.Tables[0].Rows.Count;
 
                     ArrayList bpsStoredProcedureNames = new ArrayList(rows);
-                    ArrayList bpsStoredProcedureParamaters = new ArrayList(rows);
+                    ArrayList bpsStoredProcedureParameters = new ArrayList(rows);
 
                     // One interface object is shared by every message in this batch, so all of
                     // them use the same delimiters and header IDs.
@@ -352,7 +352,7 @@ namespace veldania.med.vbecs.DAL.HL7AL
                             // InterfaceActiveIndicator, so messages are built even while the flag
                             // is being switched on. The electronic crossmatch flag is always false
                             // on resend.
-                            bpsStoredProcedureParamaters.Add(ConstructMessage(
+                            bpsStoredProcedureParameters.Add(ConstructMessage(
                                                                  bceInterface, bloodUnitGuid, patientGuid,
                                                                  orderedComponentGuid,
                                                                  issueLocationName,
@@ -363,14 +363,14 @@ namespace veldania.med.vbecs.DAL.HL7AL
 
                     // If every row had an unmapped status, no database call is made.
                     if (bpsStoredProcedureNames.Count > 0 &&
-                        bpsStoredProcedureParamaters.Count > 0)
+                        bpsStoredProcedureParameters.Count > 0)
                     {
                         veldania.med.vbecs.Common.StoredProcedure transact =
                             new veldania.med.vbecs.Common.StoredProcedure();
                         // All queued inserts are handed over in a single call rather than one
                         // insert per row.
                         transact.TransactionalGetValue(
-                            bpsStoredProcedureNames, bpsStoredProcedureParamaters);
+                            bpsStoredProcedureNames, bpsStoredProcedureParameters);
                     }
                 }
             }
@@ -430,12 +430,9 @@ namespace veldania.med.vbecs.DAL.HL7AL
             // When the interface is inactive, no message is built and no data is read.
             if (bceInterface.InterfaceActiveIndicator)
             {
-                DataTable hl7MessageLogParameters =
-                    HL7MessageLog.GetMessageDataForMessageLogInsert(
+                return HL7MessageLog.GetMessageDataForMessageLogInsert(
                      ConstructHL7BpsMessage(bceInterface, bloodUnitGuid, patientGuid, orderedComponentGuid, issueToLocationName, dispenseStatus, electronicCrossmatch),
                      MessageStatus.Ready_To_Send, bceInterface, UpdateFunction.Construct_and_Send_VBECS_BPS_Message);
-
-                return hl7MessageLogParameters;
             }
 
             // An inactive interface yields an empty DataTable with no columns, not null. Callers
@@ -489,12 +486,12 @@ namespace veldania.med.vbecs.DAL.HL7AL
             {
                 // The message is built and logged with status Ready_To_Send, which leaves sending
                 // to whatever reads the message log.
-                DataTable dtCoord =
+                DataTable hl7MessageLogParameters =
                     HL7MessageLog.GetMessageDataForMessageLogInsert(
-                        VbecsBpsMessage.ConstructHL7BpsMessage(bceInterface, bloodUnitGuid, patientGuid, orderedComponentGuid, issueToLocationName, dispenseStatus, false),
+                        ConstructHL7BpsMessage(bceInterface, bloodUnitGuid, patientGuid, orderedComponentGuid, issueToLocationName, dispenseStatus, false),
                         MessageStatus.Ready_To_Send, bceInterface, UpdateFunction.Construct_and_Send_VBECS_BPS_Message);
             
-                int returnValue = HL7MessageLog.InsertMessageLog(dtCoord);
+                int returnValue = HL7MessageLog.InsertMessageLog(hl7MessageLogParameters);
                 // Any nonzero return from InsertMessageLog is treated as a failed save and raised
                 // as an HL7Exception.
                 if (returnValue != 0)
@@ -572,7 +569,6 @@ namespace veldania.med.vbecs.DAL.HL7AL
             // This assembles MSH, PID, PV1, ORC, BPO, BPX and then OBX, in the order the BPS~O29
             // structure requires. Reordering the Append calls changes the message structure the
             // receiver parses.
-            string hl7Message = string.Empty;
 
             // Patient transfusion requirements are joined with EncodingCharacters[1]. That is the
             // second encoding character, '~' for "^~\&", so they arrive as repetitions of one
@@ -606,9 +602,8 @@ namespace veldania.med.vbecs.DAL.HL7AL
             hl7StringBuilder.Append(BuildBpoSegment(bceInterface, vbecsBpsMessageData));
             hl7StringBuilder.Append(BuildBpxSegment(bceInterface, vbecsBpsMessageData, dispenseStatus, dtmMessageTime));
             hl7StringBuilder.Append(BuildObxSegments(bceInterface, vbecsBpsMessageData, electronicCrossmatch));
-            hl7Message = hl7StringBuilder.ToString();
 
-            return hl7Message;
+            return hl7StringBuilder.ToString();
         }
 
         /// <summary>
